@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 namespace SollaTo
 {
     // Define a service contract.
-    [ServiceContract(Namespace = "http://messenger.example/")]
+    [ServiceContract(Namespace = "http://RENTELIO.com/")]
     public interface IServerInterface
     {
         [OperationContract]
@@ -162,5 +162,22 @@ namespace SollaTo
 
         [DataMember]
         public long SystemVersion;
+    }
+
+    // Wire values of ServerResponse.MessageType for queued events.
+    public enum RENTELIOEventType
+    {
+        CreateSession = 1,
+        Text = 2,
+        File = 3,
+        MediaFile = 4
+    }
+
+    // Wire values of ServerResponse.MessageType as PollServer reads them.
+    public enum ServerResponseTypes
+    {
+        UpToDateMessage = 0,
+        // a text event, whose MessageBody2 may carry a RENTELIOFileToken
+        NewMediaMessage = RENTELIOEventType.Text
     }
 }

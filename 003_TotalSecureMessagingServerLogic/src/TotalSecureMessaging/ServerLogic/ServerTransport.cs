@@ -11,7 +11,7 @@ namespace TotalSecureMessaging.ServerLogic
     [ServiceBehavior(IncludeExceptionDetailInFaults = true, // while debugging
         InstanceContextMode = InstanceContextMode.PerCall,
         ConcurrencyMode = ConcurrencyMode.Multiple, Namespace = "http://RENTELIO.com/")]
-    public class ServerTransportImpl : ServerInterface
+    public class ServerTransportImpl : IServerInterface
     {
         static ServerLogic m_logic;
         
