@@ -105,7 +105,7 @@ public class ServerProcess : Install
         m_process = service
             ? Start("mono-service", "--no-daemon -l:" + Path.Combine(Folder, "service.lock") + " ZenmeZaTeamMessengerServer.exe")
             : Start("mono", "ZenmeZaTeamMessengerServer.exe console");
-        for (int i = 0; i < 300 && !Listening(HttpPort); i++)
+        for (int i = 0; i < 300 && !(Listening(HttpPort) && Listening(TcpPort)); i++)
         {
             if (m_process.HasExited)
                 throw new Exception("server ended: " + m_process.StandardError.ReadToEnd() + m_process.StandardOutput.ReadToEnd());
@@ -169,13 +169,12 @@ public static class Client
     }
 
     /// <summary>Polls count times as token, each time from the version of the reply before.</summary>
-    public static SollaTo.ServerResponse[] Poll(this IServerInterface c, string token, int count, string status = "Online")
+    public static SollaTo.ServerResponse[] Poll(this IServerInterface c, string token, int count, long version = 0)
     {
         SollaTo.ServerResponse[] replies = new SollaTo.ServerResponse[count];
-        long version = 0;
         for (int i = 0; i < count; i++)
         {
-            replies[i] = c.PollServer(token, status, version);
+            replies[i] = c.PollServer(token, "Online", version);
             version = replies[i].SystemVersion;
         }
         return replies;
