@@ -434,6 +434,7 @@ namespace TotalSecureMessagingServerLogic
             eo.Message3 = resp.MessageBody3;
             eo.recipient = resp.MessageRecipient;
             eo.sysVersion = sysVersion;
+            eo.timestamp = DateTime.Now;
 
             string parties = "";
             foreach (PartyInfo ci in resp.Parties)

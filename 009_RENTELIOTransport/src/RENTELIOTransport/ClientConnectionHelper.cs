@@ -17,13 +17,14 @@ namespace RENTELIOTransport
         private static Hashtable m_connections = new Hashtable();
 
         /// <summary>
-        /// token is not used. A cached channel is returned as is. Otherwise a new one is built from
-        /// TransportConfig\Transport.Config under the application base directory and replaces the
-        /// cache entry.
+        /// token is not used. A cached channel is returned as is, one per transport properties.
+        /// Otherwise a new one is built from the configuration that GenerateConfig gives for the
+        /// transport properties or, when they are empty, from TransportConfig\Transport.Config under
+        /// the application base directory, and replaces the cache entry.
         /// </summary>
-        public IServerInterface GetConnection(string token)
+        public IServerInterface GetConnection(string token, string transportProps)
         {
-            const string KEY = "SINGLETON";
+            string KEY = String.IsNullOrEmpty(transportProps) ? "SINGLETON" : transportProps;
 
             lock (this)
             {
@@ -33,13 +34,23 @@ namespace RENTELIOTransport
 
             // open up config file and create channel using it 
             string configFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"TransportConfig\Transport.Config");
+            if (!String.IsNullOrEmpty(transportProps))
+            {
+                configFile = Path.GetTempFileName();
+                File.WriteAllText(configFile, GenerateConfig(transportProps));
+            }
             if (!File.Exists(configFile))
                 throw new ApplicationException("Error - invalid Transport settings");
 
             CustomClientChannel<IServerInterface> clientChannel = new
                 CustomClientChannel<IServerInterface>(configFile);
+            if (!String.IsNullOrEmpty(transportProps))
+                File.Delete(configFile);
 
-            IServerInterface connection = clientChannel.CreateChannel();
+            // The generated proxy over the channel's endpoint: callers find its methods, Close
+            // among them, by reflection on its type, which a bare channel under Mono does not
+            // reliably give.
+            IServerInterface connection = new ServerInterfaceClient(clientChannel.Endpoint.Binding, clientChannel.Endpoint.Address);
             m_connections[KEY] = connection;
 
             return connection;
@@ -75,9 +86,14 @@ namespace RENTELIOTransport
             }
         }
 
+        /// <summary>
+        /// transportProps is the server's endpoint URL; its scheme picks the TCP or HTTP profile.
+        /// </summary>
         public static string GenerateConfig(string transportProps)
         {
-            return "";
+            Hashtable props = new Hashtable();
+            props["URL"] = transportProps;
+            return CommsProfiles.GetProfileConfigurationFile(transportProps.StartsWith("net.tcp://") ? "TCP" : "HTTP", props);
         }
     }
 }

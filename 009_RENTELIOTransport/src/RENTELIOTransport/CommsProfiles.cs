@@ -234,7 +234,7 @@ namespace RENTELIOTransport
                     "</configuration>"
                 });
             }
-            else if (profileName == "Basic TCP")
+            else if (profileName == PROFILE_NAME_BASIC_TCP)
             {
                 config = MakeString(new string[] {
                     "<?xml version=\"1.0\" encoding=\"utf-8\"?>"

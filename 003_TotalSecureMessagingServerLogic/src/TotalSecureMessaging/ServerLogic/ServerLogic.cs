@@ -824,7 +824,7 @@ namespace TotalSecureMessaging.ServerLogic
                              partiesInEvent += info.partyName;
                           }
                        }
-                       m_dal.QueueUserEvent(serverResponse,partiesInEvent,m_systemVersion);
+                       m_dal.QueueUserEvent(serverResponse,partiesInEvent,++m_systemVersion);
                     }
                  }
 

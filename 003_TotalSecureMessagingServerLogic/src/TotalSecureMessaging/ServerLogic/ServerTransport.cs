@@ -29,6 +29,26 @@ namespace TotalSecureMessaging.ServerLogic
             if (m_logic == null)
             {
                 m_logic = new ServerLogic(conString);
+                System.Threading.Thread poller = new System.Threading.Thread(RemotePoll);
+                poller.IsBackground = true;
+                poller.Start();
+            }
+        }
+
+        /// <summary>
+        /// Pulls statuses, events and files from the servers of external contacts, one poll at a
+        /// time, every few seconds.
+        /// </summary>
+        static void RemotePoll()
+        {
+            while (true)
+            {
+                try
+                {
+                    m_logic.DoRemotePoll();
+                }
+                catch { }
+                System.Threading.Thread.Sleep(3000);
             }
         }
 
