@@ -94,6 +94,7 @@ namespace TotalSecureMessagingServerLogic
 
             if (DateTime.Now > expiry)
             {
+                numUsers = 3;
                 return false;
             }
 
