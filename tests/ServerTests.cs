@@ -197,6 +197,20 @@ public class ServerTests
     }
 
     [Fact]
+    public void AUserGroupNeedsWindowsCredentialsToRegister()
+    {
+        using (ServerProcess server = new ServerProcess())
+        {
+            server.SetRegistry(@"Software\ZenmeZaTeamMessengerServer", "UserGroup", "Messenger Users");
+            server.Start();
+            ServerInterfaceClient c = server.Http();
+            FaultException fault = Assert.ThrowsAny<FaultException>(() => c.Register("ann", "Ann"));
+            Assert.Contains("Access denied - no mapped credentials were provided", fault.Message);
+            Assert.Empty(c.EnumContacts("ann"));
+        }
+    }
+
+    [Fact]
     public void RefusalsCarryTheirMessages()
     {
         using (ServerProcess server = new ServerProcess().Start())
