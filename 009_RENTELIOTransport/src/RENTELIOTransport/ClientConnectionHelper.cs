@@ -9,8 +9,8 @@ using System.ServiceModel;
 namespace RENTELIOTransport
 {
     /// <summary>
-    /// The table is static, so every instance shares the one cached connection stored under a fixed
-    /// key.
+    /// The table is static, so every instance shares the cached connections: one per transport
+    /// properties, and one under a fixed key for the configuration file.
     /// </summary>
     public class ClientConnectionHelper
     {
