@@ -56,7 +56,6 @@ public class Install : IDisposable
         psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         Process p = Process.Start(psi);
-        p.OutputDataReceived += (s, e) => { };
         return p;
     }
 
