@@ -26,9 +26,11 @@ public sealed class SqlServerStandIn : IDisposable
         m_process.StandardOutput.ReadLine();
     }
 
+    // Enlist=false: Mono's net.tcp client leaves an ambient transaction on the test thread, and
+    // the stand-in answers no DTC requests.
     public string ConnectionString
     {
-        get { return "Server=127.0.0.1," + Port + ";Database=TeamMessenger;User Id=messenger;Password=secret;Encrypt=false"; }
+        get { return "Server=127.0.0.1," + Port + ";Database=TeamMessenger;User Id=messenger;Password=secret;Encrypt=false;Enlist=false"; }
     }
 
     public void Dispose()
