@@ -57,7 +57,7 @@ namespace RENTELIOBranding
 
 			// Copies the pixels into a new image so the working bitmap can be disposed before
 			// returning.
-			Image newImage=Image.FromHbitmap(b.GetHbitmap());
+			Image newImage=new Bitmap(b);
 			b.Dispose();
 			return newImage;
 		}
@@ -81,7 +81,7 @@ namespace RENTELIOBranding
 				}
 			}
 
-			Image newImage=Image.FromHbitmap(b.GetHbitmap());
+			Image newImage=new Bitmap(b);
 			b.Dispose();
 			return newImage;
 		}
@@ -170,6 +170,7 @@ namespace RENTELIOBranding
 			g.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
 			g.DrawImage(img, 0,0, 16, 16);
 			g.Flush();
+			g.Dispose();
 			Icon icon=Icon.FromHandle(i.GetHicon());
 			sm_statusIcons [status]=icon;
 			return icon;
