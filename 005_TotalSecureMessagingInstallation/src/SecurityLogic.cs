@@ -55,13 +55,14 @@ namespace TotalSecureMessagingInstallationLogic
             try
             {
                 RegistrySecurity rSecurity = new RegistrySecurity();
-                RegistryAccessRule rule = new RegistryAccessRule(sid, RegistryRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.InheritOnly, AccessControlType.Allow);
+                RegistryAccessRule rule = new RegistryAccessRule(sid, RegistryRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow);
 
                 rSecurity.AddAccessRule(rule);
 
-                RegistryKey key1 = Registry.ClassesRoot.CreateSubKey("CLSID\\{E18FEC31-2EA1-49A2-A7A6-902DC0D1FF05}\\TreatAs");
-
-                key1.SetAccessControl(rSecurity);
+                using (RegistryKey key1 = Registry.ClassesRoot.CreateSubKey("CLSID\\{E18FEC31-2EA1-49A2-A7A6-902DC0D1FF05}\\TreatAs"))
+                {
+                    key1.SetAccessControl(rSecurity);
+                }
 
             }
             catch (Exception ex)
@@ -206,7 +207,7 @@ namespace TotalSecureMessagingInstallationLogic
 
             FileSystemAccessRule rule = new FileSystemAccessRule(
                 sid,
-                FileSystemRights.FullControl,
+                FileSystemRights.ReadAndExecute,
                 InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
                 PropagationFlags.None,
                 AccessControlType.Allow);
