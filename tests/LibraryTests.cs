@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using Microsoft.Win32;
 using RENTELIOTransport;
@@ -74,6 +76,11 @@ public class LibraryTests
     {
         try
         {
+            // without the key: no, and the check creates none
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\ZenmeZaTeamMessengerServer", false);
+            Assert.False(ServerTransport.IsSecureTransport());
+            Assert.Null(Registry.LocalMachine.OpenSubKey(@"Software\ZenmeZaTeamMessengerServer"));
+
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZenmeZaTeamMessengerServer"))
             {
                 Assert.False(ServerTransport.IsSecureTransport());
@@ -130,8 +137,38 @@ public class LibraryTests
         Assert.Contains("<endpoint address=\"http://localhost:8080/RENTELIO\" binding=\"basicHttpBinding\"", config);
         Assert.DoesNotContain("%", config);
         Assert.Equal("configuration", XDocument.Parse(config).Root.Name.LocalName);
+        Assert.Contains("<security mode=\"None\">", config);
+
+        props["URL"] = "https://elsewhere/RENTELIO";
+        Assert.Contains("<security mode=\"Transport\">", CommsProfiles.GetProfileConfigurationFile("HTTP", props));
 
         props["URL"] = "http://elsewhere:8080/RENTELIO";
         Assert.Contains("address=\"http://elsewhere:8080/RENTELIO\"", CommsProfiles.GetProfileConfigurationFile("HTTP", props));
+    }
+
+    [Fact]
+    public void ConcurrentCallersShareOneCachedConnection()
+    {
+        IServerInterface[] connections = new IServerInterface[8];
+        using (Barrier start = new Barrier(connections.Length))
+        {
+            Thread[] threads = Enumerable.Range(0, connections.Length).Select(i => new Thread(() =>
+            {
+                start.SignalAndWait();
+                connections[i] = new ClientConnectionHelper().GetConnection(null, "http://localhost:1/RENTELIO");
+            })).ToArray();
+            foreach (Thread t in threads)
+                t.Start();
+            foreach (Thread t in threads)
+                t.Join();
+        }
+        try
+        {
+            Assert.All(connections, c => Assert.Same(connections[0], c));
+        }
+        finally
+        {
+            new ClientConnectionHelper().RevokeConnection(null);
+        }
     }
 }

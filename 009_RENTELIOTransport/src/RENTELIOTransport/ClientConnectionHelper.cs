@@ -20,13 +20,13 @@ namespace RENTELIOTransport
         /// token is not used. A cached channel is returned as is, one per transport properties.
         /// Otherwise a new one is built from the configuration that GenerateConfig gives for the
         /// transport properties or, when they are empty, from TransportConfig\Transport.Config under
-        /// the application base directory, and replaces the cache entry.
+        /// the application base directory, and cached, unless a concurrent call cached one first.
         /// </summary>
         public IServerInterface GetConnection(string token, string transportProps)
         {
             string KEY = String.IsNullOrEmpty(transportProps) ? "SINGLETON" : transportProps;
 
-            lock (this)
+            lock (m_connections)
             {
                 if (m_connections[KEY] is IServerInterface)
                     return (m_connections[KEY] as IServerInterface);
@@ -51,7 +51,17 @@ namespace RENTELIOTransport
             // among them, by reflection on its type, which a bare channel under Mono does not
             // reliably give.
             IServerInterface connection = new ServerInterfaceClient(clientChannel.Endpoint.Binding, clientChannel.Endpoint.Address);
-            m_connections[KEY] = connection;
+            lock (m_connections)
+            {
+                // Another caller may have cached one meanwhile: that one is kept, and this one,
+                // never opened, is dropped.
+                if (m_connections[KEY] is IServerInterface)
+                {
+                    ((ICommunicationObject)connection).Abort();
+                    return (m_connections[KEY] as IServerInterface);
+                }
+                m_connections[KEY] = connection;
+            }
 
             return connection;
         }

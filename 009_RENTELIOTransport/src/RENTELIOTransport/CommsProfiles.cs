@@ -218,7 +218,7 @@ namespace RENTELIOTransport
                     "               useDefaultWebProxy=\"true\">",
                     "                  <readerQuotas maxDepth=\"32\" maxStringContentLength=\"1000000\" maxArrayLength=\"5000000\"",
                     "                   maxBytesPerRead=\"4096\" maxNameTableCharCount=\"16384\" />",
-                    "                  <security mode=\"None\">",
+                    "                  <security mode=\"%SecurityMode%\">",
                     "                   <transport clientCredentialType=\"None\" proxyCredentialType=\"None\" realm=\"\" />",
                     "                   <message clientCredentialType=\"UserName\" algorithmSuite=\"Default\" />",
                     "                 </security>",
@@ -295,6 +295,8 @@ namespace RENTELIOTransport
 
             // replace any magic strings with the appropraite local values
             config = config.Replace("%CurrentUser%", Environment.UserDomainName + "\\" + Environment.UserName);
+            // an https:// server is reached over TLS; a plain http:// one has no transport security
+            config = config.Replace("%SecurityMode%", Convert.ToString(props[PROP_URL]).StartsWith("https://") ? "Transport" : "None");
 
             return config;
         }
