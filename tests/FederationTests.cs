@@ -35,6 +35,7 @@ public class FederationTests
         {
             ServerInterfaceClient ann = one.Http(), bob = two.Http();
             ann.Register("ann", "Ann");
+            ann.Register("cal", "Cal");
             bob.Register("bob", "Bob");
             ann.AddRemoteContact("ann", "bob@example.org", "Two Ltd", two.Url);
             bob.AddRemoteContact("bob", "ann@example.org", "One Ltd", one.Url);
@@ -50,6 +51,8 @@ public class FederationTests
             long bobVersion = 0, annVersion = 0;
             PollUntil(bob, "bob", r => r.MessageType == 0 && r.MessageBody1 != "A/B", ref bobVersion, i => "Busy");
             PollUntil(ann, "ann", r => r.MessageBody1 != null && r.MessageBody1.Contains("bob=Busy;"), ref annVersion, i => i % 2 == 0 ? "Online" : "Away");
+            // server one polls for ann and cal together; cal, who never polled, keeps his own status
+            PollUntil(bob, "bob", r => r.MessageBody1 != null && r.MessageBody1.Contains("cal=Unknown;"), ref bobVersion, i => "Busy");
 
             SollaTo.PartyInfo[] parties;
             string conv = ann.InitiateConnection(out parties, "ann", "bob");

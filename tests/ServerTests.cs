@@ -33,6 +33,12 @@ public class ServerTests
             Assert.Equal("bob", c.LookupProfile("ann", "bob@example.org").windowsID);
             Assert.Null(c.LookupProfile("ann", "nobody"));
             Assert.Equal(new[] { "ann", "bob" }, c.EnumContacts("ann").Select(x => x.windowsID).OrderBy(x => x));
+
+            // only ann may change her profile
+            SollaTo.ContactInfo forged = c.LookupProfile("bob", "ann");
+            forged.partyName = "Mallory";
+            Assert.Contains("Access denied", Assert.ThrowsAny<FaultException>(() => c.SaveUser("bob", forged)).Message);
+            Assert.Equal("Ann Smith", c.LookupProfile("ann", "ann").partyName);
         }
     }
 
@@ -188,7 +194,7 @@ public class ServerTests
             server.SetRegistry(@"Software\ZenmeZaTeamMessengerServer", "AllowedNonWindowsAuthUsers", "Ann;bob;");
             server.Start();
             ServerInterfaceClient c = server.Http();
-            c.Register("ann", "Ann");
+            c.Register("Ann", "Ann");
             c.SaveUser(@"DOMAIN\bob:x", new SollaTo.ContactInfo { windowsID = "bob", partyName = "Bob", email = "b" });
             FaultException fault = Assert.ThrowsAny<FaultException>(() => c.Register("eve", "Eve"));
             Assert.Contains("Access denied - user 'eve' is not authenticated", fault.Message);
@@ -218,7 +224,11 @@ public class ServerTests
             ServerInterfaceClient c = server.Http();
             SollaTo.ContactInfo ann = c.Register("ann", "Ann");
             SollaTo.PartyInfo[] parties;
-            Assert.Contains("Unable to find user 'zed'", Assert.ThrowsAny<FaultException>(() => c.InitiateConnection(out parties, "ann", "zed")).Message);
+            FaultException unknown = Assert.ThrowsAny<FaultException>(() => c.InitiateConnection(out parties, "ann", "zed"));
+            Assert.Contains("Unable to find user 'zed'", unknown.Message);
+            // the message alone, without an exception detail and its stack trace
+            Assert.IsType<FaultException>(unknown);
+            Assert.Contains("Unable to find user 'nobody'", Assert.ThrowsAny<FaultException>(() => c.InitiateConnection(out parties, "nobody", "ann")).Message);
             Assert.Contains("Invalid contact 'zed'", Assert.ThrowsAny<FaultException>(() => c.AddUserToConversation("ann", "conv", "zed")).Message);
             Assert.Contains("Access denied - no mapped credentials were provided", Assert.ThrowsAny<FaultException>(() => c.DeleteUser("ann", ann)).Message);
             Assert.NotNull(c.LookupProfile("ann", "ann"));
@@ -231,9 +241,12 @@ public class ServerTests
         using (ServerProcess server = new ServerProcess().Start())
         {
             server.Http().Register("ann", "Ann");
+            // the Base64 of this id, the name of its file, holds a '/'
+            server.Http().Register("张磊", "Zhang Lei");
             server.Stop();
             server.Start();
             Assert.Equal("Ann", server.Http().LookupProfile("x", "ann@example.org").partyName);
+            Assert.Equal("Zhang Lei", server.Http().LookupProfile("x", "张磊").partyName);
         }
     }
 

@@ -27,13 +27,8 @@ namespace SmartsIntegratorManagementService
 
         public override void Install(System.Collections.IDictionary stateSaver)
         {
-            // Errors from the base install are swallowed, so the service start and dialog below
-            // still run.
-            try
-            {
-                base.Install(stateSaver);
-            }
-            catch { }
+            // A failure of the base install ends the installation before the start and the dialog.
+            base.Install(stateSaver);
 
             // A failure to start the service is swallowed, so installation still completes.
             try
@@ -66,14 +61,14 @@ namespace SmartsIntegratorManagementService
                     System.ServiceProcess.ServiceController service = new System.ServiceProcess.ServiceController();
                     service.ServiceName = "ZenmeZa TeamMessenger Server";
                     service.Stop();
-
-                    // The base uninstall runs only if Stop succeeds; otherwise the exception is
-                    // swallowed and nothing is removed.
-                    base.Uninstall(savedState);
                 }
                 catch { }
             }
             catch { }
+
+            // Runs whether or not the service was running to be stopped; its failure ends the
+            // uninstall.
+            base.Uninstall(savedState);
         }
     }
 }

@@ -51,6 +51,7 @@ namespace TotalSecureMessagingServer
             }
             string transSettings = key.GetValue("TransportSettings") as string;
             string transSettings2 = key.GetValue("TransportSettings2") as string;
+            key.Close();
             int temp = 0;
             // Each endpoint opens only when its value is present and parses as an integer;
             // otherwise that host stays null and is skipped in OnStop.
@@ -58,14 +59,26 @@ namespace TotalSecureMessagingServer
             {               
                 m_sh1 =
                   new ServiceHost(typeof(TotalSecureMessaging.ServerLogic.ServerTransportHTTPImpl), new Uri("http://" + Environment.MachineName + ":" + transSettings + "/RENTELIO"));
+                m_sh1.Description.Behaviors.Add(new RefusalFaults());
                 m_sh1.Open();
             }
             if (transSettings2 != null && int.TryParse(transSettings2, out temp))
             {
                 m_sh2 =
                   new ServiceHost(typeof(TotalSecureMessaging.ServerLogic.ServerTransportTCPImpl), new Uri("net.tcp://" + Environment.MachineName + ":" + transSettings2 + "/RENTELIO"));
-                // If this Open throws, the HTTP host opened above stays open.
-                m_sh2.Open();
+                m_sh2.Description.Behaviors.Add(new RefusalFaults());
+                // No stop follows a failed start, so if this Open throws, both hosts are closed here.
+                try
+                {
+                    m_sh2.Open();
+                }
+                catch
+                {
+                    m_sh2.Abort();
+                    m_sh2 = null;
+                    OnStop();
+                    throw;
+                }
             }
         }
         protected override void OnStop()

@@ -120,7 +120,7 @@ namespace TotalSecureMessagingServerLogic
 
                 // Store info on disk
                 string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Contacts");
-                string fname = Convert.ToBase64String(Encoding.Unicode.GetBytes(user.windowsID));
+                string fname = Convert.ToBase64String(Encoding.Unicode.GetBytes(user.windowsID)).Replace('/', '_');
                 BinaryFormatter bf = new BinaryFormatter();
                 FileStream fs = File.OpenWrite(System.IO.Path.Combine(path, fname + ".ctc"));
                 bf.Serialize(fs, user);
@@ -367,7 +367,7 @@ namespace TotalSecureMessagingServerLogic
                 PopulateContactHash();
 
                 string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Contacts");
-                string fname = Convert.ToBase64String(Encoding.Unicode.GetBytes(userId));
+                string fname = Convert.ToBase64String(Encoding.Unicode.GetBytes(userId)).Replace('/', '_');
                 File.Delete(System.IO.Path.Combine(path, fname + ".ctc"));
             }
         }
@@ -496,7 +496,10 @@ namespace TotalSecureMessagingServerLogic
                 {
                     m_conversations.Remove(conv.conversationId);
                 }
-                indexedConvs[conv.conversationId] = true;
+                else
+                {
+                    indexedConvs[conv.conversationId] = true;
+                }
             }
             foreach (FileObject fo in new ArrayList(m_files))
             {

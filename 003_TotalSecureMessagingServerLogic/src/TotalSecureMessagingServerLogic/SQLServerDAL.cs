@@ -652,12 +652,13 @@ namespace TotalSecureMessagingServerLogic
         }
 
         /// <summary>
-        /// The old connection is replaced without being closed.
+        /// The old connection is closed and replaced.
         /// </summary>
         private void Reconnect()
         {
             SqlConnection conn = new SqlConnection(m_connectionString);
             conn.Open();
+            m_connection.Dispose();
             m_connection = conn;
         }
 

@@ -222,7 +222,7 @@ namespace TotalSecureMessaging.ServerLogic
            lock(this){
 
               SendText2(token,m_systemVersion,conversationId,GetDisplayUserIdFromToken(token) + " has left the conversation.",false,true);
-              m_dal.TerminateConversation(conversationId, GetUserIdFromToken(token), m_systemVersion++);
+              m_dal.TerminateConversation(conversationId, GetUserIdFromToken(token), ++m_systemVersion);
            }
         }
 
@@ -286,7 +286,7 @@ namespace TotalSecureMessaging.ServerLogic
                   }
 
                  // ensure user is actually authorised to register new users
-                 RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software\\ZenmeZaTeamMessengerServer");
+                 using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\ZenmeZaTeamMessengerServer"))
                  if (key != null)
                  {
                      string ugpname = key.GetValue("UserGroup") as string;
@@ -322,7 +322,7 @@ namespace TotalSecureMessaging.ServerLogic
                          if (id == null)
                          {
                              // if it's not a windows login then we'll base the check on the token
-                            string tmpToken = token;
+                            string tmpToken = token.ToLower();
                             bool match = false;
 
                             // strip off the domain...
@@ -354,6 +354,11 @@ namespace TotalSecureMessaging.ServerLogic
                          }
                      }
                  }
+              }
+              else if ((!existingProfile.isExternal) && (user.windowsID != GetUserIdFromToken(token)))
+              {
+                  // only the user may change a profile; an external contact is refreshed by whoever adds it again
+                  throw new System.Security.SecurityException("Access denied - user '" + token + "' may not change the profile of '" + user.windowsID + "'");
               }
 
               // some defensive checks for fields we might erroneously be receiving NULL for
@@ -500,6 +505,7 @@ namespace TotalSecureMessaging.ServerLogic
            parties = null;
            string[] usersSplitFinal = userIn.Split(new char[]{',',';'});
            partyList.Add(LookupProfile(token,GetUserIdFromToken(token)));
+           if (partyList[0] == null) { throw new ApplicationException("Unable to find user '"+GetUserIdFromToken(token)+"'"); }
            foreach (string userString in usersSplitFinal)
            {
               string contact = userString.Trim();
@@ -541,25 +547,42 @@ namespace TotalSecureMessaging.ServerLogic
         // Poll the server so whether it has any messages to deliver or not
         public ServerResponse PollServer(string tokenString, string status,long sysVersion)
         {
-           StatusEntry existing = m_statusHash[GetUserIdFromToken(tokenString)] as StatusEntry;
-           StatusEntry newEntry = new StatusEntry();
-           if ((existing == null)||(existing.status != status))
+           // a peer server polls for several users at once, their statuses joined in the same order
+           bool joined = (tokenString.IndexOf(";")>=0);
+           string[] statusTokens = joined ? tokenString.Split(new char[]{';',','}) : new string[]{ tokenString };
+           string[] tokenStatuses = joined ? status.Split(new char[]{';',','}) : new string[]{ status };
+           bool statusChanged = false;
+           lock(this)
            {
-              if (sysVersion == m_systemVersion) { m_systemVersion ++; sysVersion = m_systemVersion + 1; }
-              else
+              for (int st=0; (st<statusTokens.Length) && (st<tokenStatuses.Length); st++)
               {
-                 m_systemVersion ++;
+                 string statusToken = statusTokens[st].Trim();
+                 if (statusToken == "") { continue; }
+                 StatusEntry existing = m_statusHash[GetUserIdFromToken(statusToken)] as StatusEntry;
+                 StatusEntry newEntry = new StatusEntry();
+                 if ((existing == null)||(existing.status != tokenStatuses[st]))
+                 {
+                    statusChanged = true;
+                 }
+                 newEntry.time = DateTime.Now;
+                 newEntry.status = tokenStatuses[st];
+                 m_statusHash[GetUserIdFromToken(statusToken)] = newEntry;
+                 ContactInfo info = LookupProfile(statusToken,GetUserIdFromToken(statusToken));
+                 if (info != null)
+                 {
+                    m_statusHash[info.partyName] = newEntry;
+                    m_statusHash[info.email] = newEntry;
+                 }
               }
-              m_lastStatusUpdate = m_systemVersion;
-           }
-           newEntry.time = DateTime.Now;
-           newEntry.status = status;
-           m_statusHash[GetUserIdFromToken(tokenString)] = newEntry;
-           ContactInfo info = LookupProfile(tokenString,GetUserIdFromToken(tokenString));
-           if (info != null)
-           {
-              m_statusHash[info.partyName] = newEntry;
-              m_statusHash[info.email] = newEntry;
+              if (statusChanged)
+              {
+                 if (sysVersion == m_systemVersion) { m_systemVersion ++; sysVersion = m_systemVersion + 1; }
+                 else
+                 {
+                    m_systemVersion ++;
+                 }
+                 m_lastStatusUpdate = m_systemVersion;
+              }
            }
 
            //  if no version number change then we wait in the background for a bit for something to change 
@@ -798,14 +821,17 @@ namespace TotalSecureMessaging.ServerLogic
                              string dataMarker = fileIn5.Substring(openMarker,closeMarker - openMarker);
                              dataMarker = dataMarker.Substring("RENTELIOFileToken(".Length).Replace(")","");
                              int commaMarker = dataMarker.IndexOf(",");
-                             fileName =  dataMarker.Substring(commaMarker+1);
+                             fileName =  dataMarker.Substring(commaMarker+1).Trim();
                              fileToken = dataMarker.Substring(0,commaMarker);
                              // that works - go and pull the file
                              MethodInfo getFileMethod = conn.GetType().GetMethod("GetFile");
                              byte[] fileContents = (byte[]) getFileMethod.Invoke(conn,new object[]{ GetTokenFromWindowsId(serverResponse.MessageRecipient), fileToken});
 
                              // then save it down to this server...
-                             m_dal.SendFile(serverResponse.MessageBody1,fileName,fileToken,fileContents,++m_systemVersion);
+                             lock(this)
+                             {
+                                m_dal.SendFile(serverResponse.MessageBody1,fileName,fileToken,fileContents,++m_systemVersion);
+                             }
                           }
                        }
                     }

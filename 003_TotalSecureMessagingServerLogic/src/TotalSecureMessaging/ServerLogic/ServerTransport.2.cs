@@ -20,9 +20,11 @@ namespace TotalSecureMessaging.ServerLogic
        // returns true if this server is configured for transport security (e.g. HTTPS only)
        public static bool IsSecureTransport()
        {
-           RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software\\ZenmeZaTeamMessengerServer");
+           RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\ZenmeZaTeamMessengerServer");
+           if (key == null) { return false; }
 
            string acceptUnauthLogins = key.GetValue("ExpectSecurity") as string;
+           key.Close();
            if (acceptUnauthLogins == null) { return false; }
 
            acceptUnauthLogins = acceptUnauthLogins.ToLower();

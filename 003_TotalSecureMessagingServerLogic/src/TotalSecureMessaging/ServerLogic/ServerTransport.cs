@@ -1,19 +1,24 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Collections.ObjectModel;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
 using System.Xml.Serialization;
 using SollaTo;
 using System.Web;
 
 namespace TotalSecureMessaging.ServerLogic
 {
-    [ServiceBehavior(IncludeExceptionDetailInFaults = true, // while debugging
+    [ServiceBehavior(IncludeExceptionDetailInFaults = false,
         InstanceContextMode = InstanceContextMode.PerCall,
         ConcurrencyMode = ConcurrencyMode.Multiple, Namespace = "http://RENTELIO.com/")]
     public class ServerTransportImpl : IServerInterface
     {
         static ServerLogic m_logic;
+        static object m_logicLock = new object();
         
         /// <summary>
         /// Server which runs as a WCF web or tcp service. Access data is via a DAL module.
@@ -24,14 +29,19 @@ namespace TotalSecureMessaging.ServerLogic
             if (settingsKey == null)
                 throw new ApplicationException("Error - no connection string property has been set.  Run the Total Secure Messaging Server configuration utility.");
             string conString = settingsKey.GetValue("ConnectionString") as string;
+            settingsKey.Close();
             if (conString == null)
                 throw new ApplicationException("Error - no connection string property has been set.  Run the Total Secure Messaging Server configuration utility.");
-            if (m_logic == null)
+            // Calls run concurrently, so only the first of them makes the one ServerLogic.
+            lock (m_logicLock)
             {
-                m_logic = new ServerLogic(conString);
-                System.Threading.Thread poller = new System.Threading.Thread(RemotePoll);
-                poller.IsBackground = true;
-                poller.Start();
+                if (m_logic == null)
+                {
+                    m_logic = new ServerLogic(conString);
+                    System.Threading.Thread poller = new System.Threading.Thread(RemotePoll);
+                    poller.IsBackground = true;
+                    poller.Start();
+                }
             }
         }
 
@@ -188,9 +198,42 @@ namespace TotalSecureMessaging.ServerLogic
     }
 
     /// <summary>
+    /// Sends the service's own refusals to the client as their message alone, and any other error
+    /// as WCF's generic fault, so no exception type or stack trace leaves the server. The host adds
+    /// it to its service description before opening.
+    /// </summary>
+    public class RefusalFaults : IServiceBehavior, IErrorHandler
+    {
+        public void AddBindingParameters(ServiceDescription description, ServiceHostBase host, Collection<ServiceEndpoint> endpoints, BindingParameterCollection parameters)
+        {
+        }
+
+        public void Validate(ServiceDescription description, ServiceHostBase host)
+        {
+        }
+
+        public void ApplyDispatchBehavior(ServiceDescription description, ServiceHostBase host)
+        {
+            foreach (ChannelDispatcher dispatcher in host.ChannelDispatchers)
+                dispatcher.ErrorHandlers.Add(this);
+        }
+
+        public bool HandleError(Exception error)
+        {
+            return false;
+        }
+
+        public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+        {
+            if (error is ApplicationException || error is System.Security.SecurityException || error is InvalidOperationException)
+                fault = Message.CreateMessage(version, new FaultCode("Sender"), error.Message, null);
+        }
+    }
+
+    /// <summary>
     /// TCP based server transport implementation
     /// </summary>
-    [ServiceBehavior(IncludeExceptionDetailInFaults = true, // while debugging
+    [ServiceBehavior(IncludeExceptionDetailInFaults = false,
         InstanceContextMode = InstanceContextMode.PerCall,
         ConcurrencyMode = ConcurrencyMode.Multiple, Namespace = "http://RENTELIO.com/")]
     public class ServerTransportTCPImpl : ServerTransportImpl
@@ -203,7 +246,7 @@ namespace TotalSecureMessaging.ServerLogic
     /// <summary>
     /// HTTP based server transport implementation
     /// </summary>
-    [ServiceBehavior(IncludeExceptionDetailInFaults = true, // while debugging
+    [ServiceBehavior(IncludeExceptionDetailInFaults = false,
         InstanceContextMode = InstanceContextMode.PerCall,
         ConcurrencyMode = ConcurrencyMode.Multiple, Namespace = "http://RENTELIO.com/")]
     public class ServerTransportHTTPImpl : ServerTransportImpl
