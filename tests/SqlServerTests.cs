@@ -19,7 +19,7 @@ public sealed class SqlServerStandIn : IDisposable
     {
         ProcessStartInfo psi = new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" \"{2}\" {3}",
             Path.Combine(Root, "stubs", "sqlserver_standin.py"),
-            Path.Combine(Root, "003_TotalSecureMessagingServerLogic", "sql", "TeamMessenger.sql"), m_database, Port));
+            Path.Combine(Root, "TotalSecureMessagingServerLogic", "sql", "TeamMessenger.sql"), m_database, Port));
         psi.UseShellExecute = false;
         psi.RedirectStandardOutput = true;
         m_process = Process.Start(psi);
