@@ -23,12 +23,12 @@ namespace TotalSecureMessaging.ServerLogic
            RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\ZenmeZaTeamMessengerServer");
            if (key == null) { return false; }
 
-           string acceptUnauthLogins = key.GetValue("ExpectSecurity") as string;
+           string expectSecurity = key.GetValue("ExpectSecurity") as string;
            key.Close();
-           if (acceptUnauthLogins == null) { return false; }
+           if (expectSecurity == null) { return false; }
 
-           acceptUnauthLogins = acceptUnauthLogins.ToLower();
-           if ((acceptUnauthLogins == null) || (acceptUnauthLogins == "") || (acceptUnauthLogins == "no") || (acceptUnauthLogins == "n") || (acceptUnauthLogins == "f") || (acceptUnauthLogins == "0") || (acceptUnauthLogins == "false"))
+           expectSecurity = expectSecurity.ToLower();
+           if ((expectSecurity == null) || (expectSecurity == "") || (expectSecurity == "no") || (expectSecurity == "n") || (expectSecurity == "f") || (expectSecurity == "0") || (expectSecurity == "false"))
            {
               return false;
            }
