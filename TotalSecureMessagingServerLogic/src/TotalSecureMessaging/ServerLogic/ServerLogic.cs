@@ -30,7 +30,7 @@ namespace TotalSecureMessaging.ServerLogic
         private DALBase m_dal;
         private Hashtable m_transports = new Hashtable();
         private Hashtable m_transportFails = new Hashtable();
-        private Assembly sm_transportAssembly;
+        private Assembly m_transportAssembly;
 
 
         public class StatusEntry
@@ -168,23 +168,23 @@ namespace TotalSecureMessaging.ServerLogic
                  text = text + " [" + DateTime.Now.ToLongTimeString() + "]";
               }
 
-              string partiesConcate = "";
+              string partiesConcatenated = "";
               foreach (ContactInfo info in parties)
               {
-                 partiesConcate += info.partyName + ";";
+                 partiesConcatenated += info.partyName + ";";
               }
 
               foreach (ContactInfo info in parties)
               {
                  if (send2Self || (info.windowsID != GetUserIdFromToken(token)))
                  {
-                    m_dal.SendText(conversationId,info.windowsID,text,partial?"partial":"",++m_systemVersion,partiesConcate);
+                    m_dal.SendText(conversationId,info.windowsID,text,partial?"partial":"",++m_systemVersion,partiesConcatenated);
                  }
               }
               
               if (!partial)
               {
-                 m_dal.LogText(conversationId,text,GetUserIdFromToken(token),partiesConcate);
+                 m_dal.LogText(conversationId,text,GetUserIdFromToken(token),partiesConcatenated);
               }
            }
         }
@@ -197,16 +197,16 @@ namespace TotalSecureMessaging.ServerLogic
               parties = GetConversationParties(token,conversationId);
               m_versionHash[GetUserIdFromToken(token)] = sysVersion;                
               
-              string partiesConcate = "";
+              string partiesConcatenated = "";
               foreach (ContactInfo info in parties)
               {
-                 partiesConcate += info.partyName + ";";
+                 partiesConcatenated += info.partyName + ";";
               }
 
               string conversationSoFar = GetConversationSoFar(conversationId);
               // don't send null conversation sofar
               if (conversationSoFar == null) { conversationSoFar = ""; }
-              m_dal.AddSession(conversationId,token + ";" + GetDisplayUserIdFromToken(token),user,conversationSoFar,++m_systemVersion, partiesConcate);
+              m_dal.AddSession(conversationId,token + ";" + GetDisplayUserIdFromToken(token),user,conversationSoFar,++m_systemVersion, partiesConcatenated);
            }
         }
 
@@ -289,8 +289,8 @@ namespace TotalSecureMessaging.ServerLogic
                  using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\ZenmeZaTeamMessengerServer"))
                  if (key != null)
                  {
-                     string ugpname = key.GetValue("UserGroup") as string;
-                     if (!String.IsNullOrEmpty(ugpname))
+                     string userGroupName = key.GetValue("UserGroup") as string;
+                     if (!String.IsNullOrEmpty(userGroupName))
                      {
                          System.Security.Principal.WindowsIdentity id = null;
                          if (System.ServiceModel.ServiceSecurityContext.Current != null)
@@ -304,16 +304,16 @@ namespace TotalSecureMessaging.ServerLogic
 
                          // if the user is not in the local windows administrators or the admin user group then error           
                          System.Security.Principal.WindowsPrincipal currentPrincipal = new System.Security.Principal.WindowsPrincipal(id);
-                         if ((!currentPrincipal.IsInRole("Administrators")) && (!currentPrincipal.IsInRole(ugpname)))
+                         if ((!currentPrincipal.IsInRole("Administrators")) && (!currentPrincipal.IsInRole(userGroupName)))
                          {
-                             throw new System.Security.SecurityException("Access denied - the current user ('" + id.Name + "') is not a member of group 'Administrators' or '" + ugpname + "'");
+                             throw new System.Security.SecurityException("Access denied - the current user ('" + id.Name + "') is not a member of group 'Administrators' or '" + userGroupName + "'");
                          }
                      }
 
-                     string allowedReplyRegUsers = key.GetValue("AllowedNonWindowsAuthUsers") as string;
-                     if ((allowedReplyRegUsers != "") && (allowedReplyRegUsers != null))
+                     string allowedNonWindowsAuthUsers = key.GetValue("AllowedNonWindowsAuthUsers") as string;
+                     if ((allowedNonWindowsAuthUsers != "") && (allowedNonWindowsAuthUsers != null))
                      {
-                         allowedReplyRegUsers = allowedReplyRegUsers.ToLower();
+                         allowedNonWindowsAuthUsers = allowedNonWindowsAuthUsers.ToLower();
                          System.Security.Principal.WindowsIdentity id = null;
                          if (System.ServiceModel.ServiceSecurityContext.Current != null)
                          {
@@ -331,7 +331,7 @@ namespace TotalSecureMessaging.ServerLogic
                                 tmpToken = tmpToken.Substring(0, tmpToken.IndexOf(":"));
                             }
 
-                            if ((allowedReplyRegUsers.StartsWith(tmpToken+";"))||(allowedReplyRegUsers.IndexOf(";"+tmpToken+";")>=0))
+                            if ((allowedNonWindowsAuthUsers.StartsWith(tmpToken+";"))||(allowedNonWindowsAuthUsers.IndexOf(";"+tmpToken+";")>=0))
                             {
                                 match = true;
                             }
@@ -340,7 +340,7 @@ namespace TotalSecureMessaging.ServerLogic
                                 if (tmpToken.IndexOf("\\") >= 0)
                                 {
                                     tmpToken = tmpToken.Substring(tmpToken.IndexOf("\\")+1);
-                                    if ((allowedReplyRegUsers.StartsWith(tmpToken + ";")) || (allowedReplyRegUsers.IndexOf(";" + tmpToken + ";") >= 0))
+                                    if ((allowedNonWindowsAuthUsers.StartsWith(tmpToken + ";")) || (allowedNonWindowsAuthUsers.IndexOf(";" + tmpToken + ";") >= 0))
                                     {
                                         match = true;
                                     }
@@ -408,7 +408,7 @@ namespace TotalSecureMessaging.ServerLogic
 
         private void CopyToContact(object clientCopy,ContactInfo serverCopy)
         {
-           foreach (FieldInfo destFieldInfo in (serverCopy as object).GetType().GetFields())
+           foreach (FieldInfo destFieldInfo in serverCopy.GetType().GetFields())
            {
               FieldInfo srcFieldInfo = clientCopy.GetType().GetField(destFieldInfo.Name);
               if (srcFieldInfo != null)
@@ -428,7 +428,7 @@ namespace TotalSecureMessaging.ServerLogic
 
         private void CopyToParty(object clientCopy,PartyInfo serverCopy)
         {
-           foreach (FieldInfo destFieldInfo in (serverCopy as object).GetType().GetFields())
+           foreach (FieldInfo destFieldInfo in serverCopy.GetType().GetFields())
            {
               FieldInfo srcFieldInfo = clientCopy.GetType().GetField(destFieldInfo.Name);
               if (srcFieldInfo != null)
@@ -449,7 +449,7 @@ namespace TotalSecureMessaging.ServerLogic
 
         private void CopyToResponse(object clientCopy,ServerResponse serverCopy)
         {
-           foreach (FieldInfo destFieldInfo in (serverCopy as object).GetType().GetFields())
+           foreach (FieldInfo destFieldInfo in serverCopy.GetType().GetFields())
            {
               if (destFieldInfo.Name != "Parties")
               {
@@ -503,10 +503,10 @@ namespace TotalSecureMessaging.ServerLogic
 
            List<PartyInfo> partyList = new List<PartyInfo>();
            parties = null;
-           string[] usersSplitFinal = userIn.Split(new char[]{',',';'});
+           string[] userIds = userIn.Split(new char[]{',',';'});
            partyList.Add(LookupProfile(token,GetUserIdFromToken(token)));
            if (partyList[0] == null) { throw new ApplicationException("Unable to find user '"+GetUserIdFromToken(token)+"'"); }
-           foreach (string userString in usersSplitFinal)
+           foreach (string userString in userIds)
            {
               string contact = userString.Trim();
               if (contact != "")
@@ -600,21 +600,21 @@ namespace TotalSecureMessaging.ServerLogic
            {
               string[] tokens = tokenString.Split(new char[]{';',','});
               string[] statuses = status.Split(new char[]{';',','});
-              int ct_=0;
+              int tokenIndex=0;
               ServerResponse toReturn = null;
               foreach (string tobj in tokens)
               {
                  string token = tobj.Trim();
                  if (token != "")
                  {
-                    ServerResponse curRetval = PollServerHelper(token,statuses[ct_],sysVersion);
+                    ServerResponse curRetval = PollServerHelper(token,statuses[tokenIndex],sysVersion);
                     toReturn = curRetval;
                     if ((curRetval.MessageType != (int) ServerResponseTypes.UpToDateMessage) || (curRetval.MessageBody1 != "A/B"))
                     {
                        return curRetval;
                     }
                  }
-                 ct_ ++;
+                 tokenIndex ++;
               }
               return toReturn;
            }
@@ -693,7 +693,7 @@ namespace TotalSecureMessaging.ServerLogic
                        continue;
                     }
 
-                    sb.Append((string) entry.Key+"="+(entry.Value as StatusEntry).status+";");
+                    sb.Append(entry.Key+"="+(entry.Value as StatusEntry).status+";");
                  }
                  retval.MessageBody1 = sb.ToString();
 
@@ -707,12 +707,12 @@ namespace TotalSecureMessaging.ServerLogic
 
         private void CopyFields(object src, object dest)
         {
-           foreach (FieldInfo destFieldInfo in src.GetType().GetFields())
+           foreach (FieldInfo srcFieldInfo in src.GetType().GetFields())
            {
-              FieldInfo srcFieldInfo = dest.GetType().GetField(destFieldInfo.Name);
-              if (srcFieldInfo != null)
+              FieldInfo destFieldInfo = dest.GetType().GetField(srcFieldInfo.Name);
+              if (destFieldInfo != null)
               {
-                 srcFieldInfo.SetValue(dest,destFieldInfo.GetValue(src));
+                 destFieldInfo.SetValue(dest,srcFieldInfo.GetValue(src));
               }
            }                      
         }
@@ -730,8 +730,8 @@ namespace TotalSecureMessaging.ServerLogic
         // this function talks to all registered 
         public void DoRemotePoll()
         {
-           ContactInfo[] srvr = EnumContacts(null);
-           foreach (ContactInfo one in srvr)
+           ContactInfo[] contacts = EnumContacts(null);
+           foreach (ContactInfo one in contacts)
            {
               if ((one.isExternal)&&(!String.IsNullOrEmpty(one.transportSettings))&&(m_transports[one.transportSettings] == null))
               {
@@ -753,54 +753,54 @@ namespace TotalSecureMessaging.ServerLogic
 
                  object conn = GetConnectionHelper(null,transport);
                  long lastSys = System.Convert.ToInt64(entry.Value); 
-                 string users = "";
+                 string userStatuses = "";
                  string userNames = "";
-                 foreach (ContactInfo thisServerUser in srvr)
+                 foreach (ContactInfo thisServerUser in contacts)
                  {
                     if (String.IsNullOrEmpty(thisServerUser.transportSettings))
                     {
                        StatusEntry statusEntry = m_statusHash[thisServerUser.windowsID] as StatusEntry;
                        string status = (statusEntry != null) ? statusEntry.status : null;
                        if (status == null) { status = "Unknown"; }
-                       if (users != "")
+                       if (userStatuses != "")
                        {
-                          users += ";";
+                          userStatuses += ";";
                        }
                        if (userNames != "")
                        {
                           userNames += ";";
                        }
-                       users += status;
+                       userStatuses += status;
                        userNames += thisServerUser.windowsID;
                     }
                  }
                  MethodInfo pollServerMethod = conn.GetType().GetMethod("PollServer");
-                 object toolPollReply = null;
+                 object pollReply = null;
                  try
                  {
-                     toolPollReply = pollServerMethod.Invoke(conn,new object[]{GetTokenFromWindowsId(userNames),users,lastSys});
+                     pollReply = pollServerMethod.Invoke(conn,new object[]{GetTokenFromWindowsId(userNames),userStatuses,lastSys});
                  }catch (Exception)
                  {
                      RevokeConnectionHelper(conn);
                      throw;
                  }
                  ServerResponse serverResponse = new ServerResponse();
-                 CopyToResponse(toolPollReply,serverResponse);
+                 CopyToResponse(pollReply,serverResponse);
                                        
-                 if (serverResponse.MessageType == 0)
+                 if (serverResponse.MessageType == (int) ServerResponseTypes.UpToDateMessage)
                  {
                     string[] statuses = serverResponse.MessageBody1.Split(';');
                     lock(this)
                     {
                        foreach (string one in statuses)
                        {
-                          string one_ = one.Trim();
-                          if (one_.IndexOf("=")>=0)
+                          string pair = one.Trim();
+                          if (pair.IndexOf("=")>=0)
                           {
                             StatusEntry remoteEntry = new StatusEntry();
                             remoteEntry.time = DateTime.Now;
-                            remoteEntry.status = one_.Substring(one_.IndexOf("=")+1);
-                            m_statusHash[one_.Substring(0,one_.IndexOf("="))] = remoteEntry; 
+                            remoteEntry.status = pair.Substring(pair.IndexOf("=")+1);
+                            m_statusHash[pair.Substring(0,pair.IndexOf("="))] = remoteEntry; 
                           }
                        }
                     }
@@ -809,16 +809,16 @@ namespace TotalSecureMessaging.ServerLogic
                  {
                     if (serverResponse.MessageType == (int) ServerResponseTypes.NewMediaMessage)
                     {
-                       string fileIn5 = serverResponse.MessageBody2;
+                       string messageBody = serverResponse.MessageBody2;
                        string fileName = "";
                        string fileToken = "";
-                       int openMarker = fileIn5.IndexOf("RENTELIOFileToken(");
+                       int openMarker = messageBody.IndexOf("RENTELIOFileToken(");
                        if (openMarker >= 0)
                        {
-                          int closeMarker = fileIn5.IndexOf(")",openMarker);
+                          int closeMarker = messageBody.IndexOf(")",openMarker);
                           if (closeMarker > 0)
                           {
-                             string dataMarker = fileIn5.Substring(openMarker,closeMarker - openMarker);
+                             string dataMarker = messageBody.Substring(openMarker,closeMarker - openMarker);
                              dataMarker = dataMarker.Substring("RENTELIOFileToken(".Length).Replace(")","");
                              int commaMarker = dataMarker.IndexOf(",");
                              fileName =  dataMarker.Substring(commaMarker+1).Trim();
@@ -905,11 +905,11 @@ namespace TotalSecureMessaging.ServerLogic
 
         public object GetConnectionHelper(string token, string transportParameters)
         {
-           if (sm_transportAssembly == null)
+           if (m_transportAssembly == null)
            {
-              sm_transportAssembly = Assembly.LoadFrom(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "RENTELIOTransport.DLL"));
+              m_transportAssembly = Assembly.LoadFrom(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "RENTELIOTransport.DLL"));
            }
-           object connectionHelper = sm_transportAssembly.CreateInstance("RENTELIOTransport.ClientConnectionHelper");
+           object connectionHelper = m_transportAssembly.CreateInstance("RENTELIOTransport.ClientConnectionHelper");
            MethodInfo getConnMethod = connectionHelper.GetType().GetMethod("GetConnection");
            return getConnMethod.Invoke(connectionHelper, new object[] { token, transportParameters });    
         }
@@ -920,9 +920,9 @@ namespace TotalSecureMessaging.ServerLogic
            {
               if (conn != null)
               {
-                  object connectionHelper = sm_transportAssembly.CreateInstance("RENTELIOTransport.ClientConnectionHelper");
-                  MethodInfo revkMethod = connectionHelper.GetType().GetMethod("RevokeConnection");
-                  revkMethod.Invoke(connectionHelper, new object[] { conn });
+                  object connectionHelper = m_transportAssembly.CreateInstance("RENTELIOTransport.ClientConnectionHelper");
+                  MethodInfo revokeMethod = connectionHelper.GetType().GetMethod("RevokeConnection");
+                  revokeMethod.Invoke(connectionHelper, new object[] { conn });
               }
            }catch{}
         }
