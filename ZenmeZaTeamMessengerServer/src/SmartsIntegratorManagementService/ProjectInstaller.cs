@@ -42,11 +42,11 @@ namespace SmartsIntegratorManagementService
             catch { }
 
 
-            IntPtr Handle_ProgramCaller = new IntPtr(GetForegroundWindow());
+            IntPtr callerWindow = new IntPtr(GetForegroundWindow());
 
             // Joins input with the thread owning the current foreground window so the dialog below
             // can take focus.
-            AttachThreadInput(GetWindowThreadProcessId(Handle_ProgramCaller, new IntPtr(0)), new IntPtr(AppDomain.GetCurrentThreadId()), 1);
+            AttachThreadInput(GetWindowThreadProcessId(callerWindow, new IntPtr(0)), new IntPtr(AppDomain.GetCurrentThreadId()), 1);
 
             InstallationMessage message = new InstallationMessage();
             message.ShowDialog();

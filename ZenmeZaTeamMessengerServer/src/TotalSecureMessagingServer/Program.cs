@@ -29,8 +29,8 @@ namespace TotalSecureMessagingServer
     }
     class RENTELIOService : ServiceBase
     {
-        ServiceHost m_sh1;
-        ServiceHost m_sh2;
+        ServiceHost m_httpHost;
+        ServiceHost m_tcpHost;
         private System.ComponentModel.IContainer components;
         public RENTELIOService()
         {
@@ -49,33 +49,33 @@ namespace TotalSecureMessagingServer
             {
                 throw new ApplicationException("Error - no transport properties have been set.  Run the Total Secure Messaging Server configuration utility.");
             }
-            string transSettings = key.GetValue("TransportSettings") as string;
-            string transSettings2 = key.GetValue("TransportSettings2") as string;
+            string httpPort = key.GetValue("TransportSettings") as string;
+            string tcpPort = key.GetValue("TransportSettings2") as string;
             key.Close();
             int temp = 0;
             // Each endpoint opens only when its value is present and parses as an integer;
             // otherwise that host stays null and is skipped in OnStop.
-            if (transSettings != null && int.TryParse(transSettings, out temp))
+            if (httpPort != null && int.TryParse(httpPort, out temp))
             {               
-                m_sh1 =
-                  new ServiceHost(typeof(TotalSecureMessaging.ServerLogic.ServerTransportHTTPImpl), new Uri("http://" + Environment.MachineName + ":" + transSettings + "/RENTELIO"));
-                m_sh1.Description.Behaviors.Add(new RefusalFaults());
-                m_sh1.Open();
+                m_httpHost =
+                  new ServiceHost(typeof(TotalSecureMessaging.ServerLogic.ServerTransportHTTPImpl), new Uri("http://" + Environment.MachineName + ":" + httpPort + "/RENTELIO"));
+                m_httpHost.Description.Behaviors.Add(new RefusalFaults());
+                m_httpHost.Open();
             }
-            if (transSettings2 != null && int.TryParse(transSettings2, out temp))
+            if (tcpPort != null && int.TryParse(tcpPort, out temp))
             {
-                m_sh2 =
-                  new ServiceHost(typeof(TotalSecureMessaging.ServerLogic.ServerTransportTCPImpl), new Uri("net.tcp://" + Environment.MachineName + ":" + transSettings2 + "/RENTELIO"));
-                m_sh2.Description.Behaviors.Add(new RefusalFaults());
+                m_tcpHost =
+                  new ServiceHost(typeof(TotalSecureMessaging.ServerLogic.ServerTransportTCPImpl), new Uri("net.tcp://" + Environment.MachineName + ":" + tcpPort + "/RENTELIO"));
+                m_tcpHost.Description.Behaviors.Add(new RefusalFaults());
                 // No stop follows a failed start, so if this Open throws, both hosts are closed here.
                 try
                 {
-                    m_sh2.Open();
+                    m_tcpHost.Open();
                 }
                 catch
                 {
-                    m_sh2.Abort();
-                    m_sh2 = null;
+                    m_tcpHost.Abort();
+                    m_tcpHost = null;
                     OnStop();
                     throw;
                 }
@@ -84,15 +84,15 @@ namespace TotalSecureMessagingServer
         protected override void OnStop()
         {
             // Hosts are nulled after closing so a repeated stop does not close them twice.
-            if (m_sh1 != null)
+            if (m_httpHost != null)
             {
-                m_sh1.Close();
-                m_sh1 = null;
+                m_httpHost.Close();
+                m_httpHost = null;
             }
-            if (m_sh2 != null)
+            if (m_tcpHost != null)
             {
-                m_sh2.Close();
-                m_sh2 = null;
+                m_tcpHost.Close();
+                m_tcpHost = null;
             }
         }
         protected override void Dispose(bool disposing)
