@@ -59,9 +59,9 @@ namespace TotalSecureMessagingInstallationLogic
 
                 rSecurity.AddAccessRule(rule);
 
-                using (RegistryKey key1 = Registry.ClassesRoot.CreateSubKey("CLSID\\{E18FEC31-2EA1-49A2-A7A6-902DC0D1FF05}\\TreatAs"))
+                using (RegistryKey key = Registry.ClassesRoot.CreateSubKey("CLSID\\{E18FEC31-2EA1-49A2-A7A6-902DC0D1FF05}\\TreatAs"))
                 {
-                    key1.SetAccessControl(rSecurity);
+                    key.SetAccessControl(rSecurity);
                 }
 
             }
@@ -93,9 +93,9 @@ namespace TotalSecureMessagingInstallationLogic
 
             try
             {
-                INetFwMgr fwPolicy = GetFirewallManager();
+                INetFwMgr fwManager = GetFirewallManager();
 
-                bool fwEnabled = fwPolicy.LocalPolicy.CurrentProfile.FirewallEnabled;
+                bool fwEnabled = fwManager.LocalPolicy.CurrentProfile.FirewallEnabled;
 
                 if (fwEnabled)
                 {
@@ -119,16 +119,16 @@ namespace TotalSecureMessagingInstallationLogic
                 return sm_fm;
 
         
-            sm_fm = GetFirewallManager2();
+            sm_fm = CreateFirewallManager();
 
             return sm_fm;
         }
 
 
         //
-        // Retrieve the firewall singleton
+        // Create the firewall manager through COM
         //
-        private static NetFwTypeLib.INetFwMgr GetFirewallManager2()
+        private static NetFwTypeLib.INetFwMgr CreateFirewallManager()
         {
             Type objectType = Type.GetTypeFromCLSID(new System.Guid(CLSID_FIREWALL_MANAGER));
             return Activator.CreateInstance(objectType) as NetFwTypeLib.INetFwMgr;
