@@ -49,7 +49,7 @@ namespace RENTELIOBranding
 					byte lum = (byte)((0.299 * r + 0.587 * g + 0.114 * bl));
 
 					bl=g=r=lum;
-					color=Color.FromArgb( (int)r, (int)g, (int)bl);
+					color=Color.FromArgb( r, g, bl);
 
 					b.SetPixel(x, y, color);
 				}
