@@ -72,8 +72,8 @@ namespace TotalSecureMessagingServerLogic
             }
 
             // Tidy up temp filenames
-            string path2 = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Files");
-            foreach (string fname in Directory.GetFiles(path2))
+            string filesPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Files");
+            foreach (string fname in Directory.GetFiles(filesPath))
             {
                 try { File.Delete(fname); }
                 catch { };
@@ -265,7 +265,6 @@ namespace TotalSecureMessagingServerLogic
             {
                 conv.timestamp = DateTime.Now;
                 conv.conversationText.Add(text);
-                conv.timestamp = DateTime.Now;
                 if (conv.users.IndexOf(from) < 0)
                 {
                     conv.users.Add(from);
@@ -308,7 +307,6 @@ namespace TotalSecureMessagingServerLogic
             ConversationObject obj = m_conversations[conversationId] as ConversationObject;
             if (obj != null)
             {
-                obj.timestamp = DateTime.Now;
                 obj.timestamp = DateTime.Now;
                 obj.sysVersion = systemVersion;
                 obj.users.Remove(userId);
