@@ -24,12 +24,12 @@ namespace RENTELIOTransport
         /// </summary>
         public IServerInterface GetConnection(string token, string transportProps)
         {
-            string KEY = String.IsNullOrEmpty(transportProps) ? "SINGLETON" : transportProps;
+            string key = String.IsNullOrEmpty(transportProps) ? "SINGLETON" : transportProps;
 
             lock (m_connections)
             {
-                if (m_connections[KEY] is IServerInterface)
-                    return (m_connections[KEY] as IServerInterface);
+                if (m_connections[key] is IServerInterface)
+                    return (m_connections[key] as IServerInterface);
             }
 
             // open up config file and create channel using it 
@@ -55,12 +55,12 @@ namespace RENTELIOTransport
             {
                 // Another caller may have cached one meanwhile: that one is kept, and this one,
                 // never opened, is dropped.
-                if (m_connections[KEY] is IServerInterface)
+                if (m_connections[key] is IServerInterface)
                 {
                     ((ICommunicationObject)connection).Abort();
-                    return (m_connections[KEY] as IServerInterface);
+                    return (m_connections[key] as IServerInterface);
                 }
-                m_connections[KEY] = connection;
+                m_connections[key] = connection;
             }
 
             return connection;
